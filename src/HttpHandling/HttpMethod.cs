@@ -1,0 +1,10 @@
+namespace MessageNotificationRelayService.HttpHandling
+{
+    /// <summary>
+    /// HTTP verbs that DoWebRequest sends.
+    /// </summary>
+    public enum HttpMethod
+    {
+        GET
+    }
+}
