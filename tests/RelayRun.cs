@@ -169,9 +169,17 @@ namespace MessageNotificationRelayService.Tests
             return true;
         }
 
+        /// <summary>
+        /// The call without a timeout then waits for the last of the output to be read.
+        /// </summary>
         internal bool WaitForExit()
         {
-            return _process.WaitForExit(30000);
+            if (!_process.WaitForExit(30000))
+            {
+                return false;
+            }
+            _process.WaitForExit();
+            return true;
         }
 
         /// <summary>
