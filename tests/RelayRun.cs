@@ -125,6 +125,16 @@ namespace MessageNotificationRelayService.Tests
         }
 
         /// <summary>
+        /// One new inbox message, msg-alice, for a recipient with a pager device.
+        /// </summary>
+        internal void AddPagerMessage()
+        {
+            AddSubscriber("alice", "2001", "5551001@page.att.net");
+            AddMailbox("unitymbxdb1", "alice", 1);
+            AddMessage("unitymbxdb1", "msg-alice", "alice", "inbox", 5, 3000, "Call");
+        }
+
+        /// <summary>
         /// The options every start needs, checking every 3 seconds, then pExtra; a later option
         /// wins over an earlier one.
         /// </summary>

@@ -101,9 +101,7 @@ namespace MessageNotificationRelayService.Tests
         {
             using (var oRun = new RelayRun())
             {
-                oRun.AddSubscriber("alice", "2001", "5551001@page.att.net");
-                oRun.AddMailbox("unitymbxdb1", "alice", 1);
-                oRun.AddMessage("unitymbxdb1", "msg-alice", "alice", "inbox", 5, 3000, "Call");
+                oRun.AddPagerMessage();
                 oRun.Start(oRun.Args());
                 Assert.True(RelayRun.WaitFor(() => oRun.Listener.Requests.Count == 1));
                 oRun.Stop();
@@ -162,9 +160,7 @@ namespace MessageNotificationRelayService.Tests
         {
             using (var oRun = new RelayRun())
             {
-                oRun.AddSubscriber("alice", "2001", "5551001@page.att.net");
-                oRun.AddMailbox("unitymbxdb1", "alice", 1);
-                oRun.AddMessage("unitymbxdb1", "msg-alice", "alice", "inbox", 5, 3000, "Call");
+                oRun.AddPagerMessage();
                 oRun.Start(oRun.Args("-u", $"http://127.0.0.1:{NotifyListener.FreePort()}/sms/restService/sendAdjusterMsg"));
                 Assert.True(RelayRun.WaitFor(() => oRun.Log.Contains("Error in HTTP send library:")));
                 Assert.True(RelayRun.WaitFor(() => 1L.Equals(oRun.Execute("history", "SELECT COUNT(*) FROM Notifications WHERE MessageId = @p0", "msg-alice"))));
