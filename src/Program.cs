@@ -465,7 +465,13 @@ namespace MessageNotificationRelayService
                 // recent='1', type='2' and folder type 1 restrict the query to new voice messages
                 // in the inbox; the alias join supplies the recipient extension.
                 DataTable oNewMessagesTable;
-                CxnServerMessages.FillDataTableBlocking(sqlCommand, out oNewMessagesTable, false, strTimeToQueryWith);
+                var oResult = CxnServerMessages.FillDataTableBlocking(sqlCommand, out oNewMessagesTable, false, strTimeToQueryWith);
+                if (!oResult.Successful)
+                {
+                    // The next check finds this store's messages again within its overlap.
+                    Log.Error($"(error) querying new messages for {mailstore}:" + oResult.ErrorDetails);
+                    continue;
+                }
 
                 // Did we find any messages?
                 if (oNewMessagesTable.Rows.Count == 0)
@@ -528,6 +534,11 @@ namespace MessageNotificationRelayService
             // Does the recipient have an email notification device?
             if (!IsMailboxGettingNotifications(pMessage, out strTargetPhone))
             {
+                // The lookup failed: left unrecorded, so the next check tries the message again.
+                if (strTargetPhone == null)
+                {
+                    return;
+                }
                 Log.Info($"    Mailbox is not one being monitored", true, true, ConsoleColor.Yellow);
                 // Recorded as not notified and not failed, so later overlapping checks skip it
                 // without another directory lookup.
@@ -545,7 +556,7 @@ namespace MessageNotificationRelayService
         /// <summary>
         /// Returns true and the part of the pager address before the domain for the first matching
         /// device; tries three times with 400 ms between attempts, so a miss costs about 800 ms of
-        /// sleep.
+        /// sleep. A failed lookup returns false at once and leaves strTargetPhone null.
         /// </summary>
         private static bool IsMailboxGettingNotifications(MessageInfo pMessage, out string strTargetPhone)
         {
@@ -555,8 +566,14 @@ namespace MessageNotificationRelayService
             {
                 var sqlCommand = @"select vw_notificationdevicesmtp.SmtpAddress from vw_notificationdevicesmtp, vw_subscriber where vw_subscriber.alias = ? and vw_subscriber.ObjectId = vw_notificationdevicesmtp.SubscriberObjectId";            
                 DataTable oNotificationDetailsTable;
-                CxnServerDirectory.FillDataTableBlocking(sqlCommand, out oNotificationDetailsTable, false, pMessage.RecipientAlias);
-                // Reset on every attempt so a false result always leaves it empty.
+                var oResult = CxnServerDirectory.FillDataTableBlocking(sqlCommand, out oNotificationDetailsTable, false, pMessage.RecipientAlias);
+                if (!oResult.Successful)
+                {
+                    Log.Error("(error) fetching SMTP notification devices in IsMailboxGettingNotifications:" + oResult.ErrorDetails);
+                    strTargetPhone = null;
+                    return false;
+                }
+                // Reset on every attempt so a false result after the lookups always leaves it empty.
                 strTargetPhone = "";
                 foreach (DataRow row in oNotificationDetailsTable.Rows)
                 {

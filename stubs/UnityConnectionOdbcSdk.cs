@@ -99,7 +99,8 @@ namespace Cisco.UnityConnection.OdbcSdk
         }
 
         /// <summary>
-        /// Always hands out a DataTable, empty when the query fails. pReserved is not used here.
+        /// Hands out null when the query fails, as the callers' null checks expect. pReserved is not
+        /// used here.
         /// </summary>
         public DatabaseCallResult FillDataTableBlocking(string pSql, out DataTable pDataTable, bool pReserved = false, params object[] pParameters)
         {
@@ -114,7 +115,7 @@ namespace Cisco.UnityConnection.OdbcSdk
             }
             catch (Exception oException)
             {
-                pDataTable = new DataTable();
+                pDataTable = null;
                 return new DatabaseCallResult { ErrorDetails = oException.Message };
             }
             return new DatabaseCallResult { Successful = true };

@@ -58,7 +58,9 @@ namespace MessageNotificationRelayService.Tests
             {
                 oRun.CreateDatabase("unitymbxdb2", "unitymbxdb1.sql");
                 oRun.Execute("unitydirdb", "INSERT INTO vw_vmsserver VALUES (@p0), (@p1)", "hostA.example", "hostB.example");
-                oRun.Execute("unitydirdb", "INSERT INTO vw_MailboxStoreMap VALUES (@p0), (@p1)", "UnityMbxDb1", "UnityMbxDb2");
+                // The message query fails on the first store, whose database holds no tables.
+                oRun.Execute("unitymbxdb0", "VACUUM");
+                oRun.Execute("unitydirdb", "INSERT INTO vw_MailboxStoreMap VALUES (@p0), (@p1), (@p2)", "UnityMbxDb0", "UnityMbxDb1", "UnityMbxDb2");
                 oRun.AddSubscriber("alice", "2001", "5551001@page.att.net");
                 oRun.AddSubscriber("carol", "2003", "carol@mail.example");
                 oRun.AddSubscriber("dave", "2004", "5552004@page.att.net");
@@ -111,6 +113,22 @@ namespace MessageNotificationRelayService.Tests
                 Assert.True(RelayRun.WaitFor(() => oRun.Log.Substring(iLogLength).Contains("[msg-alice] has already been processed")));
                 oRun.Stop();
                 Assert.Single(oRun.Listener.Requests);
+            }
+        }
+
+        [Fact]
+        public void FailedDeviceLookupIsNotRecordedAndSentOnceTheDirectoryAnswers()
+        {
+            using (var oRun = new RelayRun())
+            {
+                oRun.AddPagerMessage();
+                oRun.Execute("unitydirdb", "ALTER TABLE vw_notificationdevicesmtp RENAME TO devices_offline");
+                oRun.Start(oRun.Args());
+                Assert.True(RelayRun.WaitFor(() => RelayRun.Count(oRun.Log, "Checking for new messages") >= 2));
+                Assert.Equal(0L, oRun.Execute("history", "SELECT COUNT(*) FROM Notifications"));
+                oRun.Execute("unitydirdb", "ALTER TABLE devices_offline RENAME TO vw_notificationdevicesmtp");
+                Assert.True(RelayRun.WaitFor(() => oRun.Listener.Requests.Count == 1));
+                oRun.Stop();
             }
         }
 
