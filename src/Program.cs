@@ -229,8 +229,8 @@ namespace MessageNotificationRelayService
             var oFetchResult = new List<string>();
 
             IfxDataReader oDataReader;
-            var sqlResult = "SELECT MailDatabase FROM vw_MailboxStoreMap";
-            var oResult = CxnServerDirectory.FillDataReaderInformix(sqlResult, out oDataReader);
+            var sqlCommand = "SELECT MailDatabase FROM vw_MailboxStoreMap";
+            var oResult = CxnServerDirectory.FillDataReaderInformix(sqlCommand, out oDataReader);
             if (!oResult.Successful)
             {
                 Log.Error("(error) fetching MailDatabse values from vw_MailboxStoreMap in GetMailstoresList on ConnectionADONETDatabaseFunctions:" + oResult.ErrorDetails);
