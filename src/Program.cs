@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using System.Reflection;
 using System.Security;
 using System.Threading;
@@ -208,8 +207,7 @@ namespace MessageNotificationRelayService
 
             foreach (DataRow row in oDataTable.Rows)
             {
-                var strHostName = row[0];
-                CxNServerNamePair = CxNServerNamePair + strHostName +"/";
+                CxNServerNamePair = CxNServerNamePair + row[0] + "/";
             }
             // Drops the separator added after the last host.
             CxNServerNamePair = CxNServerNamePair.TrimEnd('/');
@@ -634,7 +632,7 @@ namespace MessageNotificationRelayService
 
             Task.Factory.StartNew(() =>
             {
-                Task.WaitAll(oTasks.ToArray());
+                Task.WaitAll(oTasks);
             });
         }
 
